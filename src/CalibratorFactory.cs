@@ -1,0 +1,32 @@
+using System;
+using Aurora.Api;
+using System.Reflection;
+using VisionCommon;
+
+namespace VisionCalibrator
+{
+    public static class CalibratorFactory
+    {
+        private static Logger _Logger = new Logger(typeof(CalibratorFactory).Name);
+
+        public static void Register()
+        {
+            try
+            {
+                VersionChecker.Print(Assembly.GetExecutingAssembly().GetName());
+
+                var fovInfos = VisionRecipeManager.GetFovInfos();
+                // A throw for one FOV aborts the loop, so later FOVs stay unregistered; only the
+                // message is logged.
+                foreach (var fovInfo in fovInfos)
+                {
+                    CalibratorManager.SetCalibrator(fovInfo, new Calibrator(fovInfo));
+                }
+            }
+            catch (Exception ex)
+            {
+                _Logger.FuncE(ex.Message, MethodBase.GetCurrentMethod().Name);
+            }
+        }
+    }
+}
