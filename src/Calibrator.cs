@@ -25,6 +25,8 @@ namespace VisionCalibrator
         private FovRecipe _FovRecipe;
 
         private SetupDirection CamSetupDirection = new SetupDirection();
+        private IDisposable _RecipeSubscription;
+        private IDisposable _DeviceSubscription;
         private FlipAndRotation FlipAndRotation = new FlipAndRotation();
 
         public Calibrator(FovInfo fovInfo)
@@ -48,9 +50,8 @@ namespace VisionCalibrator
             #region Update Recipe
 
             var recipeUpdateObservable = VisionEventId.GetRecipeUpdateObservable();
-            // The subscription is never disposed, and Dispose is empty, so this instance keeps
-            // reloading on recipe updates for as long as the source lives.
-            recipeUpdateObservable.Subscribe(_ => UpdateRecipe());
+            // Kept until Dispose, so this instance reloads on recipe updates until it is disposed.
+            _RecipeSubscription = recipeUpdateObservable.Subscribe(_ => UpdateRecipe());
 
             #endregion
 
@@ -61,7 +62,7 @@ namespace VisionCalibrator
 
             // Only activations whose parameter equals this FOV's camera id trigger a reload;
             // before a recipe exists every event is ignored.
-            deviceObservable.Where(x => _FovRecipe != null)
+            _DeviceSubscription = deviceObservable.Where(x => _FovRecipe != null)
                             .Where(x => x.Param as string == _FovRecipe.CamRecipe.CamId.ToString())
                             .Subscribe(_ => UpdateCameraConfig());
 
@@ -126,8 +127,8 @@ namespace VisionCalibrator
         }
 
         /// <summary>
-        /// Returns null on failure, unlike the wrapper below, which returns a zero point; callers
-        /// must handle both.
+        /// Returns null on failure, unlike the first overload above, which returns a zero point
+        /// without a recipe; callers must handle both.
         /// </summary>
         internal StaticPoint TransformToCalibratedSpace(StaticPoint fovCenter, ImagePoint imagePoint, int imageWidth, int imageHeight, Angle errorRotation, StaticPoint pixelSize)
         {
@@ -172,9 +173,8 @@ namespace VisionCalibrator
             }
             catch (Exception)
             {
-                // Any native failure collapses to (0,0), which cannot be told apart from a real
-                // origin result.
-                return new StaticPoint();
+                // Passed up to TransformToCalibratedSpace, which logs it and returns null.
+                throw;
             }
         }
 
@@ -225,7 +225,7 @@ namespace VisionCalibrator
             }
             catch (Exception)
             {
-                return new ImagePoint();
+                throw;
             }
         }
 
@@ -336,7 +336,8 @@ namespace VisionCalibrator
 
         public void Dispose()
         {
-
+            _RecipeSubscription?.Dispose();
+            _DeviceSubscription?.Dispose();
         }
 
     }

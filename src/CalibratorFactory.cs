@@ -16,11 +16,17 @@ namespace VisionCalibrator
                 VersionChecker.Print(Assembly.GetExecutingAssembly().GetName());
 
                 var fovInfos = VisionRecipeManager.GetFovInfos();
-                // A throw for one FOV aborts the loop, so later FOVs stay unregistered; only the
-                // message is logged.
+                // A throw for one FOV is logged, and the later FOVs are still registered.
                 foreach (var fovInfo in fovInfos)
                 {
-                    CalibratorManager.SetCalibrator(fovInfo, new Calibrator(fovInfo));
+                    try
+                    {
+                        CalibratorManager.SetCalibrator(fovInfo, new Calibrator(fovInfo));
+                    }
+                    catch (Exception ex)
+                    {
+                        _Logger.FuncE(ex.Message, MethodBase.GetCurrentMethod().Name);
+                    }
                 }
             }
             catch (Exception ex)

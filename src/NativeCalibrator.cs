@@ -60,6 +60,7 @@ namespace VisionCalibrator
         {
             PointsData data = ConvertPointsData(meaPoints);
             CircleData result = CircleFit(ref data, rotation.Radian);
+            FreePointsData(data);
 
             return new StaticPoint(result.Center.X, result.Center.Y);
         }
@@ -74,8 +75,8 @@ namespace VisionCalibrator
 
             try
             {
-                // Neither these buffers nor the per-point blocks are freed anywhere in this file,
-                // so every call allocates fresh unmanaged memory.
+                // These buffers and the per-point blocks are freed by FreePointsData after the
+                // native call.
                 for (int i = 0; i < pointsData.Count; i++)
                 {
                     PointData pointData = new PointData { X = points[i].X, Y = points[i].Y };
@@ -121,6 +122,13 @@ namespace VisionCalibrator
             return pointsData;
         }
 
+        private static void FreePointsData(PointsData pointsData)
+        {
+            for (int i = 0; i < pointsData.Count; i++)
+                Marshal.FreeHGlobal(Marshal.ReadIntPtr(pointsData.Points, Marshal.SizeOf(typeof(IntPtr)) * i));
+            Marshal.FreeHGlobal(pointsData.Points);
+        }
+
         internal static StaticPoint ImageToStatic(
             PointData fovCenter,
             PointData fovCenterOffset,
@@ -138,7 +146,7 @@ namespace VisionCalibrator
             {
                 pointData = TransformImageToStatic(fovCenter, fovCenterOffset, setupDirection, errorRotation, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, imagePoint);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             return new StaticPoint(pointData.X, pointData.Y);
         }
@@ -160,7 +168,7 @@ namespace VisionCalibrator
             {
                 pointData = TransformStaticToImage(fovCenter, fovCenterOffset, setupDirection, errorRotation, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, staticPoint);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             return new ImagePoint(pointData.X, pointData.Y);
         }
@@ -173,6 +181,7 @@ namespace VisionCalibrator
         {
             PointsData data = ConvertPointsData(meaPoints);
             double pixelSize = GetPixelSize2(ref data, moveLength, AxisAngle, target);
+            FreePointsData(data);
 
             return pixelSize;
         }
@@ -182,13 +191,14 @@ namespace VisionCalibrator
             PointsData data = ConvertPointsData(meaPoints);
             // The native result is in radians and is wrapped as an Angle.
             double calRotation = GetAxisRadian(ref data);
+            FreePointsData(data);
 
             return Angle.CreateWithRadian(calRotation);
         }
 
         /// <summary>
         /// Maps X, Y through four motion corner points (ll/hl/lh/hh) and a source-to-target
-        /// rotation and flip; on failure it returns (0,0).
+        /// rotation and flip; a native failure is thrown to the caller.
         /// </summary>
         internal static MotionPoint CoordConveter(double X, double Y, double MarkSizeX, double MarkSizeY,
                                     PointData llMotion, PointData hlMotion, PointData lhMotion, PointData hhMotion,
@@ -199,7 +209,7 @@ namespace VisionCalibrator
             {
                 tempPoint = CalcCoordConvert(X, Y, MarkSizeX, MarkSizeY, llMotion, hlMotion, lhMotion, hhMotion, sourceRotXRad, sourceFlipY, targetRotXRad, targetFlipY);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             return new MotionPoint(tempPoint.X, tempPoint.Y);
         }
@@ -213,7 +223,7 @@ namespace VisionCalibrator
             {
                 tempPoint = CalcCoordConvertInverse(X, Y, s1, s2, s3, s4, m1, m2, m3, m4);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             return new StaticPoint(tempPoint.X, tempPoint.Y);
         }

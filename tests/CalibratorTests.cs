@@ -28,16 +28,18 @@ namespace VisionCalibrator.Tests
         }
 
         [Fact]
-        public void ImageToStage()
+        public void ImageToStage_AndNullOnFailure()
         {
             Host.AssertPoint(101, 48, Left.TransformToCalibratedSpace(Point, Host.Size));
+            Assert.Null(Left.TransformToCalibratedSpace(null, Host.Size));
             Host.AssertPoint(101, 48, CalAdapter.Instance.CalManager.TransformToCalibratedSpace(Host.Left, Point, Host.Size));
         }
 
         [Fact]
-        public void StageToImage()
+        public void StageToImage_AndNullOnFailure()
         {
             Host.AssertPoint(600, 300, Left.TransformToImagePoint(new StaticPoint(101, 48), Host.Size));
+            Assert.Null(Left.TransformToImagePoint(null, Host.Size));
             Host.AssertPoint(600, 300, CalAdapter.Instance.CalManager.TransformToImagePoint(Host.Left, new StaticPoint(101, 48), Host.Size));
         }
 
