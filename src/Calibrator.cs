@@ -16,6 +16,8 @@ namespace VisionCalibrator
     public class Calibrator : IDisposable
     {
         private IEventObservable _EventObservable;
+        private IDisposable _RecipeSubscription;
+        private IDisposable _DeviceSubscription;
 
         private Logger _Logger;
 
@@ -25,8 +27,6 @@ namespace VisionCalibrator
         private FovRecipe _FovRecipe;
 
         private SetupDirection CamSetupDirection = new SetupDirection();
-        private IDisposable _RecipeSubscription;
-        private IDisposable _DeviceSubscription;
         private FlipAndRotation FlipAndRotation = new FlipAndRotation();
 
         public Calibrator(FovInfo fovInfo)
