@@ -120,7 +120,7 @@ namespace VisionCalibrator
         /// </summary>
         private static MotionPoint CoordConvertInternal(double staticPointX,
                                                         double staticPointY,
-                                                        double horizonntalDist,
+                                                        double horizontalDist,
                                                         double verticalDist,
                                                         MotionPoint llMotion,
                                                         MotionPoint hlMotion,
@@ -131,7 +131,7 @@ namespace VisionCalibrator
         {
             var sx = staticPointX;
             var sy = staticPointY;
-            var hDist = horizonntalDist;
+            var hDist = horizontalDist;
             var vDist = verticalDist;
             var ll = new PointData { X = llMotion.X, Y = llMotion.Y };
             var hl = new PointData { X = hlMotion.X, Y = hlMotion.Y };
@@ -140,18 +140,18 @@ namespace VisionCalibrator
             // Corner order matters. Judging by their names, the corners run low-low, high-low,
             // low-high and high-high, together with the horizontal and vertical spacing between
             // them.
-            return NativeCalibrator.CoordConveter(sx,
-                                                  sy,
-                                                  hDist,
-                                                  vDist,
-                                                  ll,
-                                                  hl,
-                                                  lh,
-                                                  hh,
-                                                  csStatic.RotationX.Radian,
-                                                  (int)csStatic.FlipY,
-                                                  csMotion.RotationX.Radian,
-                                                  (int)csMotion.FlipY);
+            return NativeCalibrator.CoordConvert(sx,
+                                                 sy,
+                                                 hDist,
+                                                 vDist,
+                                                 ll,
+                                                 hl,
+                                                 lh,
+                                                 hh,
+                                                 csStatic.RotationX.Radian,
+                                                 (int)csStatic.FlipY,
+                                                 csMotion.RotationX.Radian,
+                                                 (int)csMotion.FlipY);
         }
 
         /// <summary>

@@ -200,7 +200,7 @@ namespace VisionCalibrator
         /// Maps X, Y through four motion corner points (ll/hl/lh/hh) and a source-to-target
         /// rotation and flip; a native failure is thrown to the caller.
         /// </summary>
-        internal static MotionPoint CoordConveter(double X, double Y, double MarkSizeX, double MarkSizeY,
+        internal static MotionPoint CoordConvert(double X, double Y, double MarkSizeX, double MarkSizeY,
                                     PointData llMotion, PointData hlMotion, PointData lhMotion, PointData hhMotion,
                                     double sourceRotXRad, int sourceFlipY, double targetRotXRad, int targetFlipY)
         {
