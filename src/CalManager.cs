@@ -31,7 +31,7 @@ namespace VisionCalibrator
             var calibrator = GetCalibrator(fovInfo) as Calibrator;
             // Uses the FOV recipe fetched here rather than the Calibrator's cached copy, so a
             // fresh recipe applies even before the Calibrator's own reload runs.
-            return calibrator.InverseTransformToCalibratedSpace(fovRecipe.CalFovRecipe.FovCenter, staticPoint, imageSize.Width, imageSize.Height,
+            return calibrator.InverseTransformToCalibratedSpace(fovCenter, staticPoint, imageSize.Width, imageSize.Height,
                 fovRecipe.CalFovRecipe.ErrRotationX, fovRecipe.CalFovRecipe.PixelSize);
         }
     }

@@ -132,14 +132,13 @@ namespace VisionCalibrator
         /// </summary>
         internal StaticPoint TransformToCalibratedSpace(StaticPoint fovCenter, ImagePoint imagePoint, int imageWidth, int imageHeight, Angle errorRotation, StaticPoint pixelSize)
         {
-            StaticPoint staticPoint;
             try
             {
                 // Combined sign of calibration and camera Y flip, passed to native code as an int.
                 var flipY = (int)GetCorrectionFlipY();
                 var rotation = GetCorrectionRotationX();
                 var fovCenterOffset = _FovRecipe.CalFovRecipe.FovCenterOffset;
-                staticPoint = TransformImageToStatic(fovCenter, fovCenterOffset, imagePoint, rotation, errorRotation, imageWidth, imageHeight, flipY, pixelSize.X, pixelSize.Y);
+                return TransformImageToStatic(fovCenter, fovCenterOffset, imagePoint, rotation, errorRotation, imageWidth, imageHeight, flipY, pixelSize.X, pixelSize.Y);
             }
             catch (Exception e)
             {
@@ -148,8 +147,6 @@ namespace VisionCalibrator
                 _Logger.FuncE(e.Message, "TransformToCalibratedSpace");
                 return null;
             }
-
-            return staticPoint;
         }
 
         private static StaticPoint TransformImageToStatic(
@@ -231,9 +228,7 @@ namespace VisionCalibrator
 
         public double GetPixelSize(List<ImagePoint> meaImagePoints, double moveLength, double errorRot, char target)
         {
-            double pixelSize = 0;
-            pixelSize = GetPixelSizeInternal(meaImagePoints, moveLength, errorRot, target);
-            return pixelSize;
+            return GetPixelSizeInternal(meaImagePoints, moveLength, errorRot, target);
         }
 
         private static double GetPixelSizeInternal(List<ImagePoint> meaImagePoints, double moveLength, double errorRot, char target)
@@ -273,15 +268,12 @@ namespace VisionCalibrator
             // Converts the planned rotation into the direction convention of the calibration Y
             // flip before the circle fit.
             Angle angle = CCSystem.DenormalizeAngleDirection(planRotation, (int)_CalRecipe.CoordSystem.FlipY);
-            var staticPoint = GetThetaOriginPointInternal(measuredData, angle);
-            return staticPoint;
+            return GetThetaOriginPointInternal(measuredData, angle);
         }
 
         private static StaticPoint GetThetaOriginPointInternal(List<StaticPoint> measuredData, Angle rotation)
         {
-            var staticPoint = NativeCalibrator.StaticCalibrateThetaOrigin(measuredData, rotation);
-
-            return staticPoint;
+            return NativeCalibrator.StaticCalibrateThetaOrigin(measuredData, rotation);
         }
 
         /// <summary>

@@ -129,10 +129,6 @@ namespace VisionCalibrator
                                                         CoordSystem csStatic,
                                                         CoordSystem csMotion)
         {
-            var sx = staticPointX;
-            var sy = staticPointY;
-            var hDist = horizontalDist;
-            var vDist = verticalDist;
             var ll = new PointData { X = llMotion.X, Y = llMotion.Y };
             var hl = new PointData { X = hlMotion.X, Y = hlMotion.Y };
             var lh = new PointData { X = lhMotion.X, Y = lhMotion.Y };
@@ -140,10 +136,10 @@ namespace VisionCalibrator
             // Corner order matters. Judging by their names, the corners run low-low, high-low,
             // low-high and high-high, together with the horizontal and vertical spacing between
             // them.
-            return NativeCalibrator.CoordConvert(sx,
-                                                 sy,
-                                                 hDist,
-                                                 vDist,
+            return NativeCalibrator.CoordConvert(staticPointX,
+                                                 staticPointY,
+                                                 horizontalDist,
+                                                 verticalDist,
                                                  ll,
                                                  hl,
                                                  lh,
@@ -196,17 +192,16 @@ namespace VisionCalibrator
                                                                MotionPoint m3,
                                                                MotionPoint m4)
         {
-            var result = NativeCalibrator.CoordConvertInverse(motionPointX,
-                                                              motionPointY,
-                                                              ToPointData(s1),
-                                                              ToPointData(s2),
-                                                              ToPointData(s3),
-                                                              ToPointData(s4),
-                                                              ToPointData(m1),
-                                                              ToPointData(m2),
-                                                              ToPointData(m3),
-                                                              ToPointData(m4));
-            return result;
+            return NativeCalibrator.CoordConvertInverse(motionPointX,
+                                                        motionPointY,
+                                                        ToPointData(s1),
+                                                        ToPointData(s2),
+                                                        ToPointData(s3),
+                                                        ToPointData(s4),
+                                                        ToPointData(m1),
+                                                        ToPointData(m2),
+                                                        ToPointData(m3),
+                                                        ToPointData(m4));
         }
 
         /// <summary>
