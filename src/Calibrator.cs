@@ -161,18 +161,10 @@ namespace VisionCalibrator
             double pixelSizeX,
             double pixelSizeY)
         {
-            try
-            {
-                var fovCenterData = new PointData() { X = fovCenter.X, Y = fovCenter.Y };
-                var fovCenterOffsetData = new PointData() { X = fovCenterOffset.X, Y = fovCenterOffset.Y };
-                var imagePointData = new PointData() { X = imagePoint.X, Y = imagePoint.Y };
-                return NativeCalibrator.ImageToStatic(fovCenterData, fovCenterOffsetData, setupDirection.Radian, errorRotation.Radian, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, imagePointData);
-            }
-            catch (Exception)
-            {
-                // Passed up to TransformToCalibratedSpace, which logs it and returns null.
-                throw;
-            }
+            var fovCenterData = new PointData() { X = fovCenter.X, Y = fovCenter.Y };
+            var fovCenterOffsetData = new PointData() { X = fovCenterOffset.X, Y = fovCenterOffset.Y };
+            var imagePointData = new PointData() { X = imagePoint.X, Y = imagePoint.Y };
+            return NativeCalibrator.ImageToStatic(fovCenterData, fovCenterOffsetData, setupDirection.Radian, errorRotation.Radian, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, imagePointData);
         }
 
         public ImagePoint TransformToImagePoint(StaticPoint staticPoint, ImageSize imageSize)
@@ -213,17 +205,10 @@ namespace VisionCalibrator
             double pixelSizeX,
             double pixelSizeY)
         {
-            try
-            {
-                var fovCenterData = new PointData() { X = fovCenter.X, Y = fovCenter.Y };
-                var fovCenterOffsetData = new PointData() { X = fovCenterOffset.X, Y = fovCenterOffset.Y };
-                var staticPointData = new PointData() { X = staticPoint.X, Y = staticPoint.Y };
-                return NativeCalibrator.StaticToImage(fovCenterData, fovCenterOffsetData, setupDirection.Radian, errorRotation.Radian, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, staticPointData);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            var fovCenterData = new PointData() { X = fovCenter.X, Y = fovCenter.Y };
+            var fovCenterOffsetData = new PointData() { X = fovCenterOffset.X, Y = fovCenterOffset.Y };
+            var staticPointData = new PointData() { X = staticPoint.X, Y = staticPoint.Y };
+            return NativeCalibrator.StaticToImage(fovCenterData, fovCenterOffsetData, setupDirection.Radian, errorRotation.Radian, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, staticPointData);
         }
 
         public double GetPixelSize(List<ImagePoint> meaImagePoints, double moveLength, double errorRot, char target)

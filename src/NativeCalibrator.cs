@@ -141,12 +141,7 @@ namespace VisionCalibrator
             double pixelSizeY,
             PointData imagePoint)
         {
-            PointData pointData = new();
-            try
-            {
-                pointData = TransformImageToStatic(fovCenter, fovCenterOffset, setupDirection, errorRotation, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, imagePoint);
-            }
-            catch (Exception) { throw; }
+            PointData pointData = TransformImageToStatic(fovCenter, fovCenterOffset, setupDirection, errorRotation, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, imagePoint);
 
             return new StaticPoint(pointData.X, pointData.Y);
         }
@@ -163,12 +158,7 @@ namespace VisionCalibrator
             double pixelSizeY,
             PointData staticPoint)
         {
-            PointData pointData = new();
-            try
-            {
-                pointData = TransformStaticToImage(fovCenter, fovCenterOffset, setupDirection, errorRotation, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, staticPoint);
-            }
-            catch (Exception) { throw; }
+            PointData pointData = TransformStaticToImage(fovCenter, fovCenterOffset, setupDirection, errorRotation, imageWidth, imageHeight, flipY, pixelSizeX, pixelSizeY, staticPoint);
 
             return new ImagePoint(pointData.X, pointData.Y);
         }
@@ -204,12 +194,7 @@ namespace VisionCalibrator
                                     PointData llMotion, PointData hlMotion, PointData lhMotion, PointData hhMotion,
                                     double sourceRotXRad, int sourceFlipY, double targetRotXRad, int targetFlipY)
         {
-            PointData tempPoint = new();
-            try
-            {
-                tempPoint = CalcCoordConvert(X, Y, MarkSizeX, MarkSizeY, llMotion, hlMotion, lhMotion, hhMotion, sourceRotXRad, sourceFlipY, targetRotXRad, targetFlipY);
-            }
-            catch (Exception) { throw; }
+            PointData tempPoint = CalcCoordConvert(X, Y, MarkSizeX, MarkSizeY, llMotion, hlMotion, lhMotion, hhMotion, sourceRotXRad, sourceFlipY, targetRotXRad, targetFlipY);
 
             return new MotionPoint(tempPoint.X, tempPoint.Y);
         }
@@ -218,12 +203,7 @@ namespace VisionCalibrator
             PointData s1, PointData s2, PointData s3, PointData s4,
             PointData m1, PointData m2, PointData m3, PointData m4)
         {
-            PointData tempPoint = new();
-            try
-            {
-                tempPoint = CalcCoordConvertInverse(X, Y, s1, s2, s3, s4, m1, m2, m3, m4);
-            }
-            catch (Exception) { throw; }
+            PointData tempPoint = CalcCoordConvertInverse(X, Y, s1, s2, s3, s4, m1, m2, m3, m4);
 
             return new StaticPoint(tempPoint.X, tempPoint.Y);
         }
