@@ -4,7 +4,6 @@ using Aurora.Api;
 using Aurora.Api.DataType;
 using System.Reactive.Linq;
 using VisionCommon;
-using CCSystem = VisionCommon.CoordSystem;
 
 namespace VisionCalibrator
 {
@@ -58,7 +57,7 @@ namespace VisionCalibrator
 
             #region Update Device
 
-            var deviceObservable = Observable.Merge(VisionEnv.AuroraEnv.EventObservable.AsObservable("AURORA_SYS_DEVICE_ACTIVATED"));
+            var deviceObservable = VisionEnv.AuroraEnv.EventObservable.AsObservable("AURORA_SYS_DEVICE_ACTIVATED");
 
             // Only activations whose parameter equals this FOV's camera id trigger a reload;
             // before a recipe exists every event is ignored.
@@ -252,7 +251,7 @@ namespace VisionCalibrator
 
             // Converts the planned rotation into the direction convention of the calibration Y
             // flip before the circle fit.
-            Angle angle = CCSystem.DenormalizeAngleDirection(planRotation, (int)_CalRecipe.CoordSystem.FlipY);
+            Angle angle = CoordSystem.DenormalizeAngleDirection(planRotation, (int)_CalRecipe.CoordSystem.FlipY);
             return GetThetaOriginPointInternal(measuredData, angle);
         }
 
