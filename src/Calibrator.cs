@@ -284,11 +284,11 @@ namespace VisionCalibrator
             var camRecipe = VisionRecipeManager.GetCamRecipe(_FovInfo);
             if (camRecipe != null)
             {
-                var CamConfig = VisionEnv.AuroraEnv.DeviceManager.GetDeviceConfig(camRecipe.CamId.ToString()) as CamConfig;
+                var camConfig = VisionEnv.AuroraEnv.DeviceManager.GetDeviceConfig(camRecipe.CamId.ToString()) as CamConfig;
                 // Clones, so later edits to the device config do not change this calibrator until
                 // the next activation event.
-                CamSetupDirection = CamConfig.SetupDirection.Clone() as SetupDirection;
-                FlipAndRotation = CamConfig.FlipAndRotation.Clone() as FlipAndRotation;
+                CamSetupDirection = camConfig.SetupDirection.Clone() as SetupDirection;
+                FlipAndRotation = camConfig.FlipAndRotation.Clone() as FlipAndRotation;
             }
         }
 
